@@ -19,6 +19,7 @@ public static class Logger
         // Clear log file at startup
         try
         {
+            Directory.CreateDirectory(GetAppDataPath());
             if (File.Exists(_logPath)) File.Delete(_logPath);
             Log("Inicializováno");
         }

@@ -18,6 +18,7 @@ namespace Updater
         private async void MainWindow_LoadedAsync(object sender, RoutedEventArgs e)
         {
             await SokobanUpdater.RunFromCommandLineAsync();
+            Close();
         }
     }
 }

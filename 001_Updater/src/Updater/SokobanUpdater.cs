@@ -86,6 +86,7 @@ public static class SokobanUpdater
             {
                 Error(tempRoot, ex);
             }
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             ExtractZipWithEncoding(zipPath, extractDir,  Encoding.GetEncoding("windows-1250"));
 
             // Determine extracted payload root: handle single top-level folder case
