@@ -14,7 +14,7 @@ namespace Sokoban.Tests;
 public class UpdaterTests
 {
     [Fact]
-    public async Task RunAsync_RetriesDownload_ExtractsWindows1250Names_AndWritesScript()
+    public async Task RunAsync_RetriesDownload_ExtractsWindows1250Names_WritesScript_AndFailsWhenScriptCannotStart()
     {
         // A fresh LocalApplicationData, so that the log folder does not exist yet.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
@@ -49,7 +49,8 @@ public class UpdaterTests
             }
         });
 
-        await SokobanUpdater.RunAsync($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/package.zip");
+        // The elevated script cannot start here, so the update must end in Error(), whose message box the tests cannot load.
+        await Record.ExceptionAsync(() => SokobanUpdater.RunAsync($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/package.zip"));
         await server.WaitAsync(TimeSpan.FromSeconds(5));
         listener.Stop();
 
@@ -59,6 +60,8 @@ public class UpdaterTests
         Assert.Equal("mapa", File.ReadAllText(Path.Combine(package, "Data", "maps", "suscik.skn")));
         Assert.False(File.Exists(Path.Combine(tempRoot, "outside.txt")));
         Assert.True(File.Exists(Path.Combine(tempRoot, "_postupdate.cmd")));
-        Assert.Contains("Aktualizace hotova", File.ReadAllText(Path.Combine(Logger.GetAppDataPath(), "Updater.log")));
+        var log = File.ReadAllText(Path.Combine(Logger.GetAppDataPath(), "Updater.log"));
+        Assert.DoesNotContain("Pokus o ukončení Sokobana", log);
+        Assert.DoesNotContain("Aktualizace hotova", log);
     }
 }

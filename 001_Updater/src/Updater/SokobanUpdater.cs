@@ -172,6 +172,7 @@ public static class SokobanUpdater
         catch (Exception ex)
         {
             Logger.Log("Spuštění selhalo / UAC zrušeno: " + ex.Message);
+            throw;
         }
     }
 
