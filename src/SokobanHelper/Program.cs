@@ -15,7 +15,6 @@ namespace SokobanHelper
                 return 0;
 
             var lastPingUtc = DateTime.UtcNow;
-            bool enabledCalled = false;
 
             using var cts = new CancellationTokenSource();
 
@@ -24,10 +23,6 @@ namespace SokobanHelper
                 timeoutSeconds: 10,
                 onTimeout: () =>
                 {
-                    if (!enabledCalled)
-                    {
-                        enabledCalled = true;
-                    }
                     JawsManager.EnableKeyHook();
                     Environment.Exit(0);
                 },
